@@ -36,7 +36,7 @@ namespace CxAudioSvc.Util
                 {
                     _enabledAudioSSPRecovery = false;
                     int value = 0;
-                    if (RegistryUtils.Read<int>(RegistryHive.LocalMachine, GlobalDefinitions.CxAudioSvcKey, "KeepSSP", ref value))
+                    if (RegistryUtils.Read<int>(RegistryHive.LocalMachine, GlobalDefinitions.CxAudioSvcKey, "KeepSSP", out value))
                     {
                         _enabledAudioSSPRecovery = (value == 1);
                     }
@@ -57,7 +57,7 @@ namespace CxAudioSvc.Util
             get
             {
                 int value = 0;
-                if (RegistryUtils.Read<int>(RegistryHive.LocalMachine, GlobalDefinitions.CxAudioSvcKey, "PreInstall", ref value))
+                if (RegistryUtils.Read<int>(RegistryHive.LocalMachine, GlobalDefinitions.CxAudioSvcKey, "PreInstall", out value))
                 {
                     _numPreInstall = value;
                 }
@@ -114,7 +114,7 @@ namespace CxAudioSvc.Util
 
             int value = 0;
 
-            if (RegistryUtils.Read<int>(RegistryHive.LocalMachine, GlobalDefinitions.CxAudioSvcKey, "PreInstall", ref value))
+            if (RegistryUtils.Read<int>(RegistryHive.LocalMachine, GlobalDefinitions.CxAudioSvcKey, "PreInstall", out value))
             {
                 _preInstall = (value == 1);
                 if (value == 2)

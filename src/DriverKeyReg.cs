@@ -152,6 +152,14 @@ namespace CxAudioSvc.Util
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern uint RegEnumValue(IntPtr hKey, uint dwIndex, StringBuilder lpValueName, ref uint lpcValueName, IntPtr lpReserved, IntPtr lpType, IntPtr lpData, IntPtr lpcbData);
 
+        [DllImport("advapi32.dll", EntryPoint = "RegNotifyChangeKeyValue")]
+        public static extern int RegNotifyChangeKeyValue(
+            IntPtr hKey,
+            bool bWatchSubtree,
+            int dwNotifyFilter,
+            SafeHandle hEvent,
+            bool fAsynchronous);
+
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern int RegCloseKey(
             IntPtr hKey);
