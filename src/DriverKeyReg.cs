@@ -470,6 +470,7 @@ namespace CxAudioSvc.Util
             }
 
             var cRet = RegSetValueEx(sourceKey, sourceValue, 0, sourceType, tmpObjPtr, objSize);
+            iRet = (ERROR_SUCCESS == cRet);
 
             if (IntPtr.Zero != tmpObjPtr)
             {
