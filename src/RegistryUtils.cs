@@ -19,16 +19,13 @@ namespace CxAudioSvc.Util
         public static bool Read<T>(RegistryHive hive, string keyPath, string valueName, out T value)
         {
             value = default(T);
-            using (RegistryKey key = RegistryKey.OpenBaseKey(hive, RegistryView.Default).OpenSubKey(keyPath, RegistryRights.QueryValues))
+            object data = GetValue(hive, keyPath, valueName);
+            if (data == null)
             {
-                object data = key?.GetValue(valueName);
-                if (data == null)
-                {
-                    return false;
-                }
-                value = (T)Convert.ChangeType(data, typeof(T));
-                return true;
+                return false;
             }
+            value = (T)Convert.ChangeType(data, typeof(T));
+            return true;
         }
 
         /// <summary>
@@ -47,9 +44,17 @@ namespace CxAudioSvc.Util
         /// </summary>
         public static bool KeyExists(RegistryHive hive, string keyPath, string valueName)
         {
+            return GetValue(hive, keyPath, valueName) != null;
+        }
+
+        /// <summary>
+        /// The value's data, or null when the key or the value is missing
+        /// </summary>
+        private static object GetValue(RegistryHive hive, string keyPath, string valueName)
+        {
             using (RegistryKey key = RegistryKey.OpenBaseKey(hive, RegistryView.Default).OpenSubKey(keyPath, RegistryRights.QueryValues))
             {
-                return key?.GetValue(valueName) != null;
+                return key?.GetValue(valueName);
             }
         }
 
