@@ -77,6 +77,16 @@ namespace CxAudioSvc.Tests
             _helper = new AudioSSPHelper();
         }
 
+        /// <summary>
+        /// A saved microphone with SSP bypass 7 and a current one under a new GUID with bypass 1
+        /// </summary>
+        void SetupWithSavedMicrophone(int preInstall)
+        {
+            Endpoint(Saved + Microphone, 2, 7);
+            Endpoint(Capture + NewMicrophone, 2, 1);
+            Setup(preInstall);
+        }
+
         [Fact]
         public void PreInstall0CreatesSspStatusAndStartsTheMonitor()
         {
@@ -121,9 +131,7 @@ namespace CxAudioSvc.Tests
         [Fact]
         public void PreInstall1RestoresIntoTheNewEndpointDeletesTheSavedTreeAndMonitors()
         {
-            Endpoint(Saved + Microphone, 2, 7);
-            Endpoint(Capture + NewMicrophone, 2, 1);
-            Setup(1);
+            SetupWithSavedMicrophone(1);
             Assert.Equal(7, Value(Capture + NewMicrophone + @"\FxProperties", SspBypass));
             Assert.Null(Registry.LocalMachine.OpenSubKey(CxAudioSvcKey + @"\Device"));
             Assert.Equal(0, Service("PreInstall"));
@@ -133,9 +141,7 @@ namespace CxAudioSvc.Tests
         [Fact]
         public void PreInstall2OnlySetsPreInstallTo1()
         {
-            Endpoint(Saved + Microphone, 2, 7);
-            Endpoint(Capture + NewMicrophone, 2, 1);
-            Setup(2);
+            SetupWithSavedMicrophone(2);
             Assert.Equal(1, Service("PreInstall"));
             Assert.Equal(1, Value(Capture + NewMicrophone + @"\FxProperties", SspBypass));
             Assert.Null(Registry.LocalMachine.OpenSubKey(GlobalDefinitions.AppSyncKey));
@@ -145,9 +151,7 @@ namespace CxAudioSvc.Tests
         [Fact]
         public void PreInstall3RestoresAndKeepsTheSavedTree()
         {
-            Endpoint(Saved + Microphone, 2, 7);
-            Endpoint(Capture + NewMicrophone, 2, 1);
-            Setup(3);
+            SetupWithSavedMicrophone(3);
             Assert.Equal(7, Value(Capture + NewMicrophone + @"\FxProperties", SspBypass));
             Assert.Equal(7, Value(Saved + Microphone + @"\FxProperties", SspBypass));
             Assert.Equal(3, Service("PreInstall"));

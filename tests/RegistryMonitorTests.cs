@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using System.IO;
 using Xunit;
 
 namespace CxAudioSvc.Tests
@@ -21,9 +20,9 @@ namespace CxAudioSvc.Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\CxAudioSvcTests", false);
         }
 
-        RegistryMonitor<int> StartMonitor(string keyPath = KeyPath)
+        RegistryMonitor<int> StartMonitor()
         {
-            var monitor = new RegistryMonitor<int>(RegistryHive.CurrentUser, keyPath, "Value", 0);
+            var monitor = new RegistryMonitor<int>(RegistryHive.CurrentUser, KeyPath, "Value", 0);
             monitor.RegistryKeyChangedEvent += (sender, e) => _events.Add((RegistryMonitor<int>.RegistryValueEventArgs)e);
             Assert.True(monitor.Start());
             // A change made before the thread arms its first notification is not seen
