@@ -220,6 +220,7 @@ namespace CxAudioSvc.Util
                     if (IntPtr.Zero != pKey)
                     {
                         RegCloseKey(pKey);
+                        pKey = IntPtr.Zero;
                     }
                     nDevNum++;
                 } while (nRet == 0);
@@ -260,10 +261,12 @@ namespace CxAudioSvc.Util
                                         if (IntPtr.Zero != pTargetKey)
                                         {
                                             RegCloseKey(pTargetKey);
+                                            pTargetKey = IntPtr.Zero;
                                         }
                                         if (IntPtr.Zero != pTargetKey2)
                                         {
                                             RegCloseKey(pTargetKey2);
+                                            pTargetKey2 = IntPtr.Zero;
                                         }
                                     }
                                 }
@@ -282,10 +285,12 @@ namespace CxAudioSvc.Util
                                         if (IntPtr.Zero != pTargetKey)
                                         {
                                             RegCloseKey(pTargetKey);
+                                            pTargetKey = IntPtr.Zero;
                                         }
                                         if (IntPtr.Zero != pTargetKey2)
                                         {
                                             RegCloseKey(pTargetKey2);
+                                            pTargetKey2 = IntPtr.Zero;
                                         }
                                     }
                                 }
@@ -307,10 +312,12 @@ namespace CxAudioSvc.Util
                                             if (IntPtr.Zero != pTargetKey)
                                             {
                                                 RegCloseKey(pTargetKey);
+                                                pTargetKey = IntPtr.Zero;
                                             }
                                             if (IntPtr.Zero != pTargetKey2)
                                             {
                                                 RegCloseKey(pTargetKey2);
+                                                pTargetKey2 = IntPtr.Zero;
                                             }
                                         }
                                     }
@@ -321,6 +328,7 @@ namespace CxAudioSvc.Util
                             if (IntPtr.Zero != pSourceKey2)
                             {
                                 RegCloseKey(pSourceKey2);
+                                pSourceKey2 = IntPtr.Zero;
                             }
                         }
                         nDevNum++;
@@ -354,13 +362,14 @@ namespace CxAudioSvc.Util
         void SaveSSP()
         {
             int nRet = -1;
+            int nRetEnum = -1;
             IntPtr pSourceKey = IntPtr.Zero;
             IntPtr pKey = IntPtr.Zero;
             IntPtr pSourceKey2 = IntPtr.Zero;
             IntPtr pDevSourceKey = IntPtr.Zero;
 
             // Open CxAudioSvc root for saving device SSP
-            nRet = RegOpenKeyEx(HKEY_LOCAL_MACHINE, RegKeyCxAudioSvc, 0, KEY_READ, out pSourceKey);
+            nRet = RegOpenKeyEx(HKEY_LOCAL_MACHINE, RegKeyCxAudioSvc, 0, KEY_READ | KEY_CREATE_SUB_KEY, out pSourceKey);
             if (nRet == 0)  // Success
             {
                 // Open HKEY_LOCAL_MACHINE for enum device type
@@ -374,9 +383,9 @@ namespace CxAudioSvc.Util
                         UInt32 subKeyNameLen = MAX_PATH;
                         long lastWriteTime = 0;
 
-                        nRet = RegEnumKeyEx(pKey, nDevNum, subKeyName, ref subKeyNameLen, IntPtr.Zero,
+                        nRetEnum = RegEnumKeyEx(pKey, nDevNum, subKeyName, ref subKeyNameLen, IntPtr.Zero,
                                               IntPtr.Zero, IntPtr.Zero, out lastWriteTime);
-                        if (nRet == 0)
+                        if (nRetEnum == 0)
                         {
                             // Open Properties
                             nRet = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "Properties", 0, KEY_READ, out pSourceKey2);
@@ -440,6 +449,7 @@ namespace CxAudioSvc.Util
                                     if (IntPtr.Zero != pDevSourceKey)
                                     {
                                         RegCloseKey(pDevSourceKey);
+                                        pDevSourceKey = IntPtr.Zero;
                                     }
                                 }
                             }
@@ -447,10 +457,11 @@ namespace CxAudioSvc.Util
                             if (IntPtr.Zero != pSourceKey2)
                             {
                                 RegCloseKey(pSourceKey2);
+                                pSourceKey2 = IntPtr.Zero;
                             }
                         }
                         nDevNum++;
-                    } while (nRet == 0);
+                    } while (nRetEnum == 0);
                 }
             }
 
@@ -559,6 +570,7 @@ namespace CxAudioSvc.Util
                 UInt32 nKeyIndex = 0;
 
                 int nRetEx = 0;
+                int nRetEnum = 0;
 
                 do
                 {
@@ -567,9 +579,9 @@ namespace CxAudioSvc.Util
                     long lastWriteTime = 0;
 
                     // second level
-                    nRetEx = RegEnumKeyEx(sourceKey, nKeyIndex, targetSubKeyName, ref targetSubKeyNameLen,
+                    nRetEnum = RegEnumKeyEx(sourceKey, nKeyIndex, targetSubKeyName, ref targetSubKeyNameLen,
                                             IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out lastWriteTime);
-                    if (nRetEx == 0)
+                    if (nRetEnum == 0)
                     {
                         nRetEx = RegOpenKeyEx(targetKey, targetSubKeyName.ToString(), 0, KEY_READ | KEY_WRITE, out pTargetKey);
                         if (nRetEx != 0)
@@ -602,17 +614,18 @@ namespace CxAudioSvc.Util
                             }
                         }
                     }
+                    if (IntPtr.Zero != pSourceKey)
+                    {
+                        RegCloseKey(pSourceKey);
+                        pSourceKey = IntPtr.Zero;
+                    }
+                    if (IntPtr.Zero != pTargetKey)
+                    {
+                        RegCloseKey(pTargetKey);
+                        pTargetKey = IntPtr.Zero;
+                    }
                     nKeyIndex++;
-                } while (nRetEx == 0);
-
-                if (IntPtr.Zero != pSourceKey)
-                {
-                    RegCloseKey(pSourceKey);
-                }
-                if (IntPtr.Zero != pTargetKey)
-                {
-                    RegCloseKey(pTargetKey);
-                }
+                } while (nRetEnum == 0);
             }
         }
 

@@ -20,6 +20,7 @@ namespace CxAudioSvc.Tests
         const string LineIn = "{0.0.1.00000000}.{c0ffee02-0000-0000-0000-000000000002}";
         const string OtherType = "{0.0.1.00000000}.{c0ffee03-0000-0000-0000-000000000003}";
         const string NewMicrophone = "{0.0.1.00000000}.{c0ffee04-0000-0000-0000-000000000004}";
+        const string NoProperties = "{0.0.1.00000000}.{c0ffee00-0000-0000-0000-000000000000}";
         AudioSSPHelper _helper;
 
         public AudioSSPHelperTests()
@@ -32,7 +33,7 @@ namespace CxAudioSvc.Tests
         public void Dispose()
         {
             if (_helper != null) Monitor(_helper)?.Dispose();
-            foreach (string endpoint in new[] { Microphone, LineIn, OtherType, NewMicrophone })
+            foreach (string endpoint in new[] { Microphone, LineIn, OtherType, NewMicrophone, NoProperties })
             {
                 Registry.LocalMachine.DeleteSubKeyTree(Capture + endpoint, false);
             }
@@ -102,6 +103,8 @@ namespace CxAudioSvc.Tests
             Endpoint(Capture + Microphone, 2, 7);
             Endpoint(Capture + LineIn, 23, 8);
             Endpoint(Capture + OtherType, 5, 9);
+            // Enumerated first, and no reason to skip the endpoints after it
+            Registry.LocalMachine.CreateSubKey(Capture + NoProperties).Dispose();
             Setup(0);
             Thread.Sleep(500);
 
