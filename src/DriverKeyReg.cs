@@ -87,6 +87,9 @@ namespace CxAudioSvc.Util
             uint MemberIndex,
             ref SP_DEVINFO_DATA DeviceInfoData);
 
+        [DllImport(@"setupapi.dll", EntryPoint = "SetupDiDestroyDeviceInfoList", SetLastError = true)]
+        public static extern bool SetupDiDestroyDeviceInfoList(IntPtr DeviceInfoSet);
+
         [DllImport("Setupapi", EntryPoint = "SetupDiOpenDevRegKey", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr SetupDiOpenDevRegKey(
             IntPtr hDeviceInfoSet,
@@ -288,8 +291,10 @@ namespace CxAudioSvc.Util
                                         }
                                     }
                                 }
+                                RegCloseKey(driverKey);
                             }
                         }
+                        SetupDiDestroyDeviceInfoList(intPtr);
                     }
                 }
 
@@ -346,13 +351,14 @@ namespace CxAudioSvc.Util
                 uint subIndex = 0;
 
                 int res = 0;
+                int resEnum = 0;
                 do
                 {
                     StringBuilder subKey = new StringBuilder(MAX_PATH);
                     uint subKeyLen = MAX_PATH;
                     long lpftLastWriteTime = 0;
-                    res = RegEnumKeyEx(sourceKey, subIndex, subKey, ref subKeyLen, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out lpftLastWriteTime);
-                    if (ERROR_SUCCESS == res)
+                    resEnum = RegEnumKeyEx(sourceKey, subIndex, subKey, ref subKeyLen, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out lpftLastWriteTime);
+                    if (ERROR_SUCCESS == resEnum)
                     {
                         res = RegOpenKeyEx(targetKey, subKey.ToString(), 0, KEY_READ | KEY_WRITE | KEY_WOW64_64KEY, out tSubKeyHandle);
                         if (ERROR_SUCCESS != res)
@@ -365,6 +371,7 @@ namespace CxAudioSvc.Util
                             if (ERROR_SUCCESS == res)
                             {
                                 res = RegOpenKeyEx(targetKey, subKey.ToString(), 0, KEY_READ | KEY_WRITE | KEY_WOW64_64KEY, out tSubKeyHandle);
+                                RegCloseKey(securityKey);
                             }
                         }
 
@@ -378,12 +385,12 @@ namespace CxAudioSvc.Util
                         }
                     }
 
+                    RegCloseKey(sSubKeyHandle);
+                    RegCloseKey(tSubKeyHandle);
+                    sSubKeyHandle = tSubKeyHandle = IntPtr.Zero;
                     subIndex++;
                 }
-                while (ERROR_SUCCESS == res);
-
-                RegCloseKey(sSubKeyHandle);
-                RegCloseKey(tSubKeyHandle);
+                while (ERROR_SUCCESS == resEnum);
             }
         }
 
