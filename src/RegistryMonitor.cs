@@ -148,6 +148,7 @@ namespace CxAudioSvc.Util
         /// </summary>
         public void Dispose()
         {
+            if (_disposed) return;
             // Stop runs while _disposed is still false, because Stop throws once it is set.
             Stop();
             _disposed = true;
@@ -292,7 +293,7 @@ namespace CxAudioSvc.Util
 
             try
             {
-                AutoResetEvent eventNotify = new AutoResetEvent(false);
+                using AutoResetEvent eventNotify = new AutoResetEvent(false);
                 // WaitAny returns the lowest signalled index, so a notification wins over
                 // termination when both are set; the while condition then sees termination on the
                 // next pass.
