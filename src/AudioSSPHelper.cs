@@ -4,9 +4,7 @@ namespace CxAudioSvc.Util
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
-    using System.Management;
     using System.Runtime.InteropServices;
-    using System.Security.Principal;
     using System.Text;
     using System.Threading;
 
@@ -156,8 +154,6 @@ namespace CxAudioSvc.Util
         {
             int nRet = -1;
             int nRetEx = -1;
-            int nRetDefault = -1;
-            int nRet2 = -1;
             int nRetDefault2 = -1;
             int nRetEx2 = -1;
             IntPtr pSourceKey = IntPtr.Zero;
@@ -252,7 +248,7 @@ namespace CxAudioSvc.Util
                                     if (dicTypeString.ContainsKey(valueDevice))
                                     {
                                         nRetEx2 = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "FxProperties", 0, KEY_READ | KEY_SET_VALUE, out pTargetKey2);
-                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeString[valueDevice].ToString() + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
+                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeString[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
                                         if (nRetEx2 == 0 && nRetDefault2 == 0)
                                         {
                                             CopyRegSSPByWin32(pTargetKey, pTargetKey2);
@@ -272,11 +268,11 @@ namespace CxAudioSvc.Util
                                 }
                                 else if (GetRegDwordValue(pSourceKey2, RegValuePKEY_DEVICETYPEEX_NAME, ref valueDevice))
                                 {
-                                    CxEventLog.Log(string.Format("AudioSSPHelper 5"), EventLogEntryType.Information);
+                                    CxEventLog.Log("AudioSSPHelper 5", EventLogEntryType.Information);
                                     if (dicTypeStringEx.ContainsKey(valueDevice))
                                     {
                                         nRetEx2 = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "FxProperties", 0, KEY_READ | KEY_SET_VALUE, out pTargetKey2);
-                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringEx[valueDevice].ToString() + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
+                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringEx[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
                                         if (nRetEx2 == 0 && nRetDefault2 == 0)
                                         {
                                             CopyRegSSPByWin32(pTargetKey, pTargetKey2);
@@ -296,14 +292,14 @@ namespace CxAudioSvc.Util
                                 }
                                 else if (GetRegDwordValue(pSourceKey2, RegValuePKEY_DEVICETYPEDEFAULT_NAME, ref valueDevice))
                                 {
-                                    CxEventLog.Log(string.Format("AudioSSPHelper 6"), EventLogEntryType.Information);
+                                    CxEventLog.Log("AudioSSPHelper 6", EventLogEntryType.Information);
                                     string cxApoName = string.Empty;
                                     if (GetRegStringValue(pSourceKey2, RegValuePKEY_APO_NAME, ref cxApoName))
                                     {
                                         if (cxApoName.Contains("cxapo") && dicTypeStringDefault.ContainsKey(valueDevice))
                                         {
                                             nRetEx2 = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "FxProperties", 0, KEY_READ | KEY_SET_VALUE, out pTargetKey2);
-                                            nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringDefault[valueDevice].ToString() + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
+                                            nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringDefault[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
                                             if (nRetEx2 == 0 && nRetDefault2 == 0)
                                             {
                                                 CopyRegSSPByWin32(pTargetKey, pTargetKey2);
@@ -491,9 +487,6 @@ namespace CxAudioSvc.Util
                 return;
             }
 
-            // Get the sync SSP value
-            Int32 syncSspValue = (Int32)(((RegistryMonitor<Int32>.RegistryValueEventArgs)e).valueAfter);
-
             if (((RegistryMonitor<Int32>)sender)._registryValueName == "SspStatus"
                 && (!_preInstall))
             {
@@ -649,7 +642,7 @@ namespace CxAudioSvc.Util
                     case RegistryHive.CurrentUser:
                         {
                             // Open registry
-                            using (RegistryKey registry = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(nameKey, true))
+                            using (RegistryKey registry = Registry.CurrentUser.OpenSubKey(nameKey, true))
                             {
                                 // Check it
                                 if (registry != null)
@@ -668,7 +661,7 @@ namespace CxAudioSvc.Util
                     case RegistryHive.LocalMachine:
                         {
                             // Open registry
-                            using (RegistryKey registry = global::Microsoft.Win32.Registry.LocalMachine.OpenSubKey(nameKey, true))
+                            using (RegistryKey registry = Registry.LocalMachine.OpenSubKey(nameKey, true))
                             {
                                 // Check it
                                 if (registry != null)
@@ -716,7 +709,7 @@ namespace CxAudioSvc.Util
                     case RegistryHive.LocalMachine:
                         {
                             // Open registry
-                            using (RegistryKey registry = global::Microsoft.Win32.Registry.LocalMachine.OpenSubKey(nameKey, true))
+                            using (RegistryKey registry = Registry.LocalMachine.OpenSubKey(nameKey, true))
                             {
                                 // Check it
                                 if (registry != null)

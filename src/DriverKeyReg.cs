@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security;
 using System.Text;
 
 namespace CxAudioSvc.Util

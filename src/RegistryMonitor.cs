@@ -138,7 +138,7 @@ namespace CxAudioSvc.Util
                     // Any non-string T goes through Convert.ToInt32, which throws
                     // OverflowException for values outside the Int32 range, so the constructor
                     // fails instead of writing.
-                    RegistryUtils.Write(registryHive, keyPath, valueName, (Int32)Convert.ToInt32(defaultValue));
+                    RegistryUtils.Write(registryHive, keyPath, valueName, Convert.ToInt32(defaultValue));
                 }
             }
         }
