@@ -16,7 +16,7 @@ namespace CxAudioSvc.Util
             DIGCF_PROFILE = 0x00000008,
             DIGCF_DEVICEINTERFACE = 0x00000010,
         }
-        #region P/invoke #regions
+        #region P/Invoke
 
         protected const int MAX_PATH = 260;
         protected const long INVALID_HANDLE_VALUE = -1;
@@ -250,39 +250,39 @@ namespace CxAudioSvc.Util
                 var found = false;
 
                 IntPtr driverKey = IntPtr.Zero;
-                IntPtr intPtr = IntPtr.Zero;
-                uint Result;
+                IntPtr deviceInfoSet = IntPtr.Zero;
+                uint requiredSize;
                 Guid[] guidArray = { new Guid() };
 
-                uint f = 0;
-                SP_DEVINFO_DATA whatIWant = new SP_DEVINFO_DATA();
-                whatIWant.cbSize = (uint)Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
-                if (SetupDiClassGuidsFromName("Media", ref guidArray[0], 1, out Result))
+                uint deviceIndex = 0;
+                SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
+                deviceInfoData.cbSize = (uint)Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
+                if (SetupDiClassGuidsFromName("Media", ref guidArray[0], 1, out requiredSize))
                 {
-                    intPtr = SetupDiGetClassDevs(ref guidArray[0], IntPtr.Zero, IntPtr.Zero, (uint)DiGetClassFlags.DIGCF_PRESENT);
-                    if (intPtr != (IntPtr)INVALID_HANDLE_VALUE)
+                    deviceInfoSet = SetupDiGetClassDevs(ref guidArray[0], IntPtr.Zero, IntPtr.Zero, (uint)DiGetClassFlags.DIGCF_PRESENT);
+                    if (deviceInfoSet != (IntPtr)INVALID_HANDLE_VALUE)
                     {
-                        while (SetupDiEnumDeviceInfo(intPtr, (uint)f++, ref whatIWant))
+                        while (SetupDiEnumDeviceInfo(deviceInfoSet, deviceIndex++, ref deviceInfoData))
                         {
-                            driverKey = SetupDiOpenDevRegKey(intPtr, ref whatIWant, DICS_FLAG_GLOBAL, 0, 2, KEY_READ);
+                            driverKey = SetupDiOpenDevRegKey(deviceInfoSet, ref deviceInfoData, DICS_FLAG_GLOBAL, 0, DIREG_DRV, KEY_READ);
                             if (driverKey != (IntPtr)INVALID_HANDLE_VALUE)
                             {
                                 uint Len = 1024;
-                                StringBuilder DriverKeyName = new StringBuilder(1024);
+                                StringBuilder matchingDeviceId = new StringBuilder(1024);
 
                                 uint lpType;
 
-                                var iRet = RegQueryValueEx(driverKey, "MatchingDeviceId", 0, out lpType, DriverKeyName, ref Len);
+                                var iRet = RegQueryValueEx(driverKey, "MatchingDeviceId", 0, out lpType, matchingDeviceId, ref Len);
                                 if (iRet == ERROR_SUCCESS)
                                 {
-                                    if (DriverKeyName.ToString().Contains("ven_14f1") || DriverKeyName.ToString().Contains("VEN_14F1"))
+                                    if (matchingDeviceId.ToString().Contains("ven_14f1") || matchingDeviceId.ToString().Contains("VEN_14F1"))
                                     {
                                         found = true;
                                         break;
                                     }
                                     else if (isEnabledRTK)
                                     {
-                                        if (DriverKeyName.ToString().Contains("ven_10ec") || DriverKeyName.ToString().Contains("VEN_10EC"))
+                                        if (matchingDeviceId.ToString().Contains("ven_10ec") || matchingDeviceId.ToString().Contains("VEN_10EC"))
                                         {
                                             found = true;
                                             break;
@@ -292,7 +292,7 @@ namespace CxAudioSvc.Util
                                 RegCloseKey(driverKey);
                             }
                         }
-                        SetupDiDestroyDeviceInfoList(intPtr);
+                        SetupDiDestroyDeviceInfoList(deviceInfoSet);
                     }
                 }
 
@@ -316,27 +316,27 @@ namespace CxAudioSvc.Util
 
                 do
                 {
-                    StringBuilder subKey = new StringBuilder(MAX_PATH);
-                    uint subKeyLen = MAX_PATH;
-                    iRet = RegEnumValue(sourceKey, index, subKey, ref subKeyLen, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                    StringBuilder valueName = new StringBuilder(MAX_PATH);
+                    uint valueNameLen = MAX_PATH;
+                    iRet = RegEnumValue(sourceKey, index, valueName, ref valueNameLen, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                     if (iRet == ERROR_SUCCESS)
                     {
-                        IntPtr iStrPtr = IntPtr.Zero;
-                        int strLen = 0;
+                        IntPtr dataPtr = IntPtr.Zero;
+                        int dataLen = 0;
                         RegistryValueKind vKind = RegistryValueKind.Unknown;
-                        RegQueryValueEx(sourceKey, subKey.ToString(), 0, ref vKind, IntPtr.Zero, ref strLen);
+                        RegQueryValueEx(sourceKey, valueName.ToString(), 0, ref vKind, IntPtr.Zero, ref dataLen);
 
-                        if (0 != strLen)
+                        if (0 != dataLen)
                         {
-                            iStrPtr = Marshal.AllocHGlobal(strLen);
-                            if (ERROR_SUCCESS == RegQueryValueEx(sourceKey, subKey.ToString(), 0, ref vKind, iStrPtr, ref strLen))
+                            dataPtr = Marshal.AllocHGlobal(dataLen);
+                            if (ERROR_SUCCESS == RegQueryValueEx(sourceKey, valueName.ToString(), 0, ref vKind, dataPtr, ref dataLen))
                             {
-                                RegSetValueEx(targetKey, subKey.ToString(), 0, vKind, iStrPtr, strLen);
+                                RegSetValueEx(targetKey, valueName.ToString(), 0, vKind, dataPtr, dataLen);
                             }
 
-                            if (IntPtr.Zero != iStrPtr)
+                            if (IntPtr.Zero != dataPtr)
                             {
-                                Marshal.FreeHGlobal(iStrPtr);
+                                Marshal.FreeHGlobal(dataPtr);
                             }
                         }
                     }
@@ -361,15 +361,15 @@ namespace CxAudioSvc.Util
                         res = RegOpenKeyEx(targetKey, subKey.ToString(), 0, KEY_READ | KEY_WRITE | KEY_WOW64_64KEY, out tSubKeyHandle);
                         if (ERROR_SUCCESS != res)
                         {
-                            IntPtr securityKey = IntPtr.Zero;
+                            IntPtr createdKey = IntPtr.Zero;
                             SECURITY_ATTRIBUTES securityAttr = new SECURITY_ATTRIBUTES();
 
                             RegResult regResult = RegResult.CreatedNewKey;
-                            res = RegCreateKeyEx(targetKey, subKey.ToString(), IntPtr.Zero, string.Empty, RegOption.NonVolatile, RegSAM.WOW64_64Key | RegSAM.AllAccess, ref securityAttr, out securityKey, out regResult);
+                            res = RegCreateKeyEx(targetKey, subKey.ToString(), IntPtr.Zero, string.Empty, RegOption.NonVolatile, RegSAM.WOW64_64Key | RegSAM.AllAccess, ref securityAttr, out createdKey, out regResult);
                             if (ERROR_SUCCESS == res)
                             {
                                 res = RegOpenKeyEx(targetKey, subKey.ToString(), 0, KEY_READ | KEY_WRITE | KEY_WOW64_64KEY, out tSubKeyHandle);
-                                RegCloseKey(securityKey);
+                                RegCloseKey(createdKey);
                             }
                         }
 
@@ -463,13 +463,13 @@ namespace CxAudioSvc.Util
 
                 case RegistryValueKind.DWord:
                     objSize = Marshal.SizeOf(typeof(int));
-                    tmpObjPtr = Marshal.AllocHGlobal((int)objSize);
+                    tmpObjPtr = Marshal.AllocHGlobal(objSize);
                     Marshal.WriteInt32(tmpObjPtr, (int)sourceObj);
                     break;
 
                 case RegistryValueKind.QWord:
                     objSize = Marshal.SizeOf(typeof(long));
-                    tmpObjPtr = Marshal.AllocHGlobal((int)objSize);
+                    tmpObjPtr = Marshal.AllocHGlobal(objSize);
                     Marshal.WriteInt64(tmpObjPtr, (long)sourceObj);
                     break;
             }
