@@ -157,7 +157,7 @@ namespace CxAudioSvc.Util
             int nRetDefault2 = -1;
             int nRetEx2 = -1;
             IntPtr pSourceKey = IntPtr.Zero;
-            IntPtr pTargetKey = IntPtr.Zero;
+            IntPtr pSavedFxKey = IntPtr.Zero;
             IntPtr pKey = IntPtr.Zero;
             IntPtr pSourceKey2 = IntPtr.Zero;
             IntPtr pTargetKey2 = IntPtr.Zero;
@@ -248,16 +248,16 @@ namespace CxAudioSvc.Util
                                     if (dicTypeString.ContainsKey(valueDevice))
                                     {
                                         nRetEx2 = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "FxProperties", 0, KEY_READ | KEY_SET_VALUE, out pTargetKey2);
-                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeString[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
+                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeString[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pSavedFxKey);
                                         if (nRetEx2 == 0 && nRetDefault2 == 0)
                                         {
-                                            CopyRegSSPByWin32(pTargetKey, pTargetKey2);
+                                            CopyRegSSPByWin32(pSavedFxKey, pTargetKey2);
                                         }
                                         // Free 
-                                        if (IntPtr.Zero != pTargetKey)
+                                        if (IntPtr.Zero != pSavedFxKey)
                                         {
-                                            RegCloseKey(pTargetKey);
-                                            pTargetKey = IntPtr.Zero;
+                                            RegCloseKey(pSavedFxKey);
+                                            pSavedFxKey = IntPtr.Zero;
                                         }
                                         if (IntPtr.Zero != pTargetKey2)
                                         {
@@ -272,16 +272,16 @@ namespace CxAudioSvc.Util
                                     if (dicTypeStringEx.ContainsKey(valueDevice))
                                     {
                                         nRetEx2 = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "FxProperties", 0, KEY_READ | KEY_SET_VALUE, out pTargetKey2);
-                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringEx[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
+                                        nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringEx[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pSavedFxKey);
                                         if (nRetEx2 == 0 && nRetDefault2 == 0)
                                         {
-                                            CopyRegSSPByWin32(pTargetKey, pTargetKey2);
+                                            CopyRegSSPByWin32(pSavedFxKey, pTargetKey2);
                                         }
                                         // Free 
-                                        if (IntPtr.Zero != pTargetKey)
+                                        if (IntPtr.Zero != pSavedFxKey)
                                         {
-                                            RegCloseKey(pTargetKey);
-                                            pTargetKey = IntPtr.Zero;
+                                            RegCloseKey(pSavedFxKey);
+                                            pSavedFxKey = IntPtr.Zero;
                                         }
                                         if (IntPtr.Zero != pTargetKey2)
                                         {
@@ -299,16 +299,16 @@ namespace CxAudioSvc.Util
                                         if (cxApoName.Contains("cxapo") && dicTypeStringDefault.ContainsKey(valueDevice))
                                         {
                                             nRetEx2 = RegOpenKeyEx(pKey, subKeyName.ToString() + "\\" + "FxProperties", 0, KEY_READ | KEY_SET_VALUE, out pTargetKey2);
-                                            nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringDefault[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pTargetKey);
+                                            nRetDefault2 = RegOpenKeyEx(pSourceKey, dicTypeStringDefault[valueDevice] + "\\" + "FxProperties", 0, KEY_READ, out pSavedFxKey);
                                             if (nRetEx2 == 0 && nRetDefault2 == 0)
                                             {
-                                                CopyRegSSPByWin32(pTargetKey, pTargetKey2);
+                                                CopyRegSSPByWin32(pSavedFxKey, pTargetKey2);
                                             }
                                             // Free 
-                                            if (IntPtr.Zero != pTargetKey)
+                                            if (IntPtr.Zero != pSavedFxKey)
                                             {
-                                                RegCloseKey(pTargetKey);
-                                                pTargetKey = IntPtr.Zero;
+                                                RegCloseKey(pSavedFxKey);
+                                                pSavedFxKey = IntPtr.Zero;
                                             }
                                             if (IntPtr.Zero != pTargetKey2)
                                             {
@@ -337,9 +337,9 @@ namespace CxAudioSvc.Util
             {
                 RegCloseKey(pSourceKey);
             }
-            if (IntPtr.Zero != pTargetKey)
+            if (IntPtr.Zero != pSavedFxKey)
             {
-                RegCloseKey(pTargetKey);
+                RegCloseKey(pSavedFxKey);
             }
             if (IntPtr.Zero != pKey)
             {
@@ -359,13 +359,13 @@ namespace CxAudioSvc.Util
         {
             int nRet = -1;
             int nRetEnum = -1;
-            IntPtr pSourceKey = IntPtr.Zero;
+            IntPtr pSaveRootKey = IntPtr.Zero;
             IntPtr pKey = IntPtr.Zero;
             IntPtr pSourceKey2 = IntPtr.Zero;
             IntPtr pDevSourceKey = IntPtr.Zero;
 
             // Open CxAudioSvc root for saving device SSP
-            nRet = RegOpenKeyEx(HKEY_LOCAL_MACHINE, RegKeyCxAudioSvc, 0, KEY_READ | KEY_CREATE_SUB_KEY, out pSourceKey);
+            nRet = RegOpenKeyEx(HKEY_LOCAL_MACHINE, RegKeyCxAudioSvc, 0, KEY_READ | KEY_CREATE_SUB_KEY, out pSaveRootKey);
             if (nRet == 0)  // Success
             {
                 // Open HKEY_LOCAL_MACHINE for enum device type
@@ -424,7 +424,7 @@ namespace CxAudioSvc.Util
                                     RegResult regResult = RegResult.CreatedNewKey;
 
                                     // Create device type into Device subkey
-                                    nRet = RegCreateKeyEx(pSourceKey, @"Device\Capture\"+subKeyName.ToString(), IntPtr.Zero, string.Empty, RegOption.NonVolatile,
+                                    nRet = RegCreateKeyEx(pSaveRootKey, @"Device\Capture\"+subKeyName.ToString(), IntPtr.Zero, string.Empty, RegOption.NonVolatile,
                                                          RegSAM.WOW64_64Key | RegSAM.AllAccess, ref securityAttributes, out pDevKey, out regResult);
                                     if (nRet == 0)
                                     {
@@ -462,9 +462,9 @@ namespace CxAudioSvc.Util
             }
 
             // Free 
-            if (IntPtr.Zero != pSourceKey)
+            if (IntPtr.Zero != pSaveRootKey)
             {
-                RegCloseKey(pSourceKey);
+                RegCloseKey(pSaveRootKey);
             }
             if (IntPtr.Zero != pKey)
             {
@@ -504,53 +504,53 @@ namespace CxAudioSvc.Util
                 UInt32 nValNum = 0;
                 do
                 {
-                    StringBuilder keyName = new StringBuilder(MAX_PATH);
-                    UInt32 keyNameLen = MAX_PATH;
-                    nRet = RegEnumValue(sourceKey, nValNum, keyName, ref keyNameLen,
+                    StringBuilder valueName = new StringBuilder(MAX_PATH);
+                    UInt32 valueNameLen = MAX_PATH;
+                    nRet = RegEnumValue(sourceKey, nValNum, valueName, ref valueNameLen,
                                           IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                     if (nRet == 0)
                     {
                         bool bChk = false;
                         // Check PKEY_SSP_Bypass, PKEY_SSP_Cfg_Mode, PKEY_SSP_Ffp_Mode, PKEY_SSP_WindWat_Mode, PKEY_SSP_EnableAec, PKEY_SSP_SSPOn
-                        if (keyName.ToString().Contains(RegValuePKEY_DEVICETYPE_NAME) ||
-                            keyName.ToString().Contains(RegValuePKEY_DEVICETYPEEX_NAME) ||
-                            keyName.ToString().Contains(RegValuePKEY_DEVICETYPEDEFAULT_NAME) ||
+                        if (valueName.ToString().Contains(RegValuePKEY_DEVICETYPE_NAME) ||
+                            valueName.ToString().Contains(RegValuePKEY_DEVICETYPEEX_NAME) ||
+                            valueName.ToString().Contains(RegValuePKEY_DEVICETYPEDEFAULT_NAME) ||
 
-                            keyName.ToString().Contains(RegValuePKEY_APO_NAME)||
+                            valueName.ToString().Contains(RegValuePKEY_APO_NAME)||
 
-                            keyName.ToString().Contains(RegValuePKEY_SSP_BYPASS) ||
-                            keyName.ToString().Contains(RegValuePKEY_SSP_CFG_MODE) ||
-                            keyName.ToString().Contains(RegValuePKEY_SSP_FFP_MODE) ||
-                            keyName.ToString().Contains(RegValuePKEY_SSP_WIDW_MODE) ||
-                            keyName.ToString().Contains(RegValuePKEY_SSP_AEC_ON) ||
-                            keyName.ToString().Contains(RegValuePKEY_SSP_ON)||
+                            valueName.ToString().Contains(RegValuePKEY_SSP_BYPASS) ||
+                            valueName.ToString().Contains(RegValuePKEY_SSP_CFG_MODE) ||
+                            valueName.ToString().Contains(RegValuePKEY_SSP_FFP_MODE) ||
+                            valueName.ToString().Contains(RegValuePKEY_SSP_WIDW_MODE) ||
+                            valueName.ToString().Contains(RegValuePKEY_SSP_AEC_ON) ||
+                            valueName.ToString().Contains(RegValuePKEY_SSP_ON)||
 
-                            keyName.ToString().Contains(RegValuePKEY_CAFAPO_PROCESSING_MODE) ||
+                            valueName.ToString().Contains(RegValuePKEY_CAFAPO_PROCESSING_MODE) ||
 
-                            keyName.ToString().Contains(RegValuePKEY_CAFAPO_Internal_BYPASS) ||
-                            keyName.ToString().Contains(RegValuePKEY_CAFAPO_External_BYPASS) ||
-                            keyName.ToString().Contains(RegValuePKEY_CAFAPO_2Mic_BYPASS))
+                            valueName.ToString().Contains(RegValuePKEY_CAFAPO_Internal_BYPASS) ||
+                            valueName.ToString().Contains(RegValuePKEY_CAFAPO_External_BYPASS) ||
+                            valueName.ToString().Contains(RegValuePKEY_CAFAPO_2Mic_BYPASS))
                         {
                             bChk = true;
                         }
                         if (bChk)
                         {
                             // Copy the value into the target key
-                            IntPtr t;
+                            IntPtr data;
                             int dataLength = 0;
                             RegistryValueKind type = RegistryValueKind.Unknown;
-                            RegQueryValueEx(sourceKey, keyName.ToString(), 0, ref type, IntPtr.Zero, ref dataLength);
+                            RegQueryValueEx(sourceKey, valueName.ToString(), 0, ref type, IntPtr.Zero, ref dataLength);
                             if (dataLength != 0)
                             {
-                                t = Marshal.AllocHGlobal(dataLength);
-                                if (RegQueryValueEx(sourceKey, keyName.ToString(), 0, ref type, t, ref dataLength) == 0)
+                                data = Marshal.AllocHGlobal(dataLength);
+                                if (RegQueryValueEx(sourceKey, valueName.ToString(), 0, ref type, data, ref dataLength) == 0)
                                 {
-                                    RegSetValueEx(targetKey, keyName.ToString(), 0, type, t, dataLength);
+                                    RegSetValueEx(targetKey, valueName.ToString(), 0, type, data, dataLength);
                                 }
 
-                                if (IntPtr.Zero != t)
+                                if (IntPtr.Zero != data)
                                 {
-                                    Marshal.FreeHGlobal(t);
+                                    Marshal.FreeHGlobal(data);
                                 }
                             }
                         }
@@ -580,20 +580,20 @@ namespace CxAudioSvc.Util
                         if (nRetEx != 0)
                         {
                             // Create subkey if it doesn't exist
-                            IntPtr t = IntPtr.Zero;
+                            IntPtr createdKey = IntPtr.Zero;
                             SECURITY_ATTRIBUTES securityAttributes = new SECURITY_ATTRIBUTES();
                             RegResult regResult = RegResult.CreatedNewKey;
 
                             nRetEx = RegCreateKeyEx(targetKey, targetSubKeyName.ToString(), IntPtr.Zero, string.Empty, RegOption.NonVolatile,
-                                                 RegSAM.WOW64_64Key | RegSAM.AllAccess, ref securityAttributes, out t, out regResult);
+                                                 RegSAM.WOW64_64Key | RegSAM.AllAccess, ref securityAttributes, out createdKey, out regResult);
 
                             if (nRetEx == 0)
                             {
                                 nRetEx = RegOpenKeyEx(targetKey, targetSubKeyName.ToString(), 0, KEY_READ | KEY_WRITE, out pTargetKey);
                             }
-                            if (IntPtr.Zero != t)
+                            if (IntPtr.Zero != createdKey)
                             {
-                                RegCloseKey(t);
+                                RegCloseKey(createdKey);
                             }
                         }
 
